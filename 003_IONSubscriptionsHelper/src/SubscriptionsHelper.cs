@@ -197,7 +197,7 @@ namespace IONSubscriptionsHelper
                 case "SubscriptionScheduler":
                     dtTasks = this.GetDataTable(TASKS_QUERY);
                     break;
-                case "SQLAgentScheduler":
+                case "SqlAgentScheduler":
                     dtTasks = this.GetDataTable(JOBS_QUERY);
                     break;
                 // For any other scheduler type, dtTasks stays null, and ManageSubscriptions will
