@@ -32,7 +32,10 @@ namespace Backend.Tests
             string root = Path.GetFullPath(Path.Combine(output, "..", "..", "..", ".."));
             string dll = Path.Combine(root, "stubs", "SqlServer", "bin", configuration, "net10.0", "SqlServer.dll");
             this.server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" 1433 \"{1}\"", dll, Path.Combine(this.Folder, "data"))) { UseShellExecute = false, RedirectStandardOutput = true });
-            this.server.StandardOutput.ReadLine();
+            if (this.server.StandardOutput.ReadLine() == null)
+            {
+                throw new InvalidOperationException("The SQL Server stand-in did not start: " + dll);
+            }
         }
 
         /// <summary>
@@ -140,8 +143,12 @@ namespace Backend.Tests
         /// <inheritdoc />
         public void Dispose()
         {
-            this.server.Kill();
-            this.server.WaitForExit();
+            if (!this.server.HasExited)
+            {
+                this.server.Kill();
+                this.server.WaitForExit();
+            }
+
             Directory.Delete(this.Folder, true);
         }
     }
