@@ -82,10 +82,11 @@ namespace Backend.Tests
 
             new SubscriptionsHelper().ImportExtendedSubscriptions(file);
 
-            foreach (Guid id in new[] { First, Second, Third, Fourth })
+            Guid[] ids = { First, Second, Third, Fourth };
+            for (int i = 0; i < ids.Length; i++)
             {
-                Assert.Equal(id.ToString(), this.server.Execute("select ScheduleID from dbo.RPT_Subscription where SubscriptionID = @p0", Array.IndexOf(new[] { First, Second, Third, Fourth }, id) + 1));
-                Assert.Equal(1L, this.server.Execute("select count(*) from msdb..sysjobs where name = @p0", id.ToString()));
+                Assert.Equal(ids[i].ToString(), this.server.Execute("select ScheduleID from dbo.RPT_Subscription where SubscriptionID = @p0", i + 1));
+                Assert.Equal(1L, this.server.Execute("select count(*) from msdb..sysjobs where name = @p0", ids[i].ToString()));
             }
 
             // In both: updated, its job kept. Only a job: the orphan job was deleted and made anew.
