@@ -95,6 +95,8 @@ namespace ImportSubscriptions
                 {
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
+                    // A failed import in the window ends Application.Run and reaches the catch below.
+                    Application.ThreadException += (sender, e) => { throw e.Exception; };
                     Application.Run(new ImportSubscriptions(userFileName));
                 }
                 else

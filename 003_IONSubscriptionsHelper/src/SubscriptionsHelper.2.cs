@@ -30,9 +30,11 @@ namespace IONSubscriptionsHelper
                 EventLog.CreateEventSource(sourceName, "Application");
             }
 
-            EventLog log = new EventLog();
-            log.Source = sourceName;
-            log.WriteEntry(logString, error ? EventLogEntryType.Error : EventLogEntryType.Information);
+            using (EventLog log = new EventLog())
+            {
+                log.Source = sourceName;
+                log.WriteEntry(logString, error ? EventLogEntryType.Error : EventLogEntryType.Information);
+            }
         }
 
     }

@@ -86,10 +86,10 @@ namespace IONSubscriptionsHelper
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(List<ExtendedSubscriptions>));
-                // The reader is never disposed, so the file stays open until the reader is
-                // finalized.
-                StreamReader streamReader = new StreamReader(inputFileName);
-                subscriptionGroup = (List<ExtendedSubscriptions>)serializer.Deserialize(streamReader);
+                using (StreamReader streamReader = new StreamReader(inputFileName))
+                {
+                    subscriptionGroup = (List<ExtendedSubscriptions>)serializer.Deserialize(streamReader);
+                }
             }
             catch (Exception)
             {

@@ -190,8 +190,8 @@ namespace IONSubscriptionsHelper
 
             DataTable dtTasks = null;
 
-            // The scheduler is chosen by runtime type name, so renaming those classes silently
-            // changes which table is used.
+            // The scheduler is chosen by runtime type name, so renaming those classes makes the
+            // import stop as unsupported.
             switch (subscriptionScheduler.GetType().Name)
             {
                 case "SubscriptionScheduler":
@@ -200,10 +200,10 @@ namespace IONSubscriptionsHelper
                 case "SqlAgentScheduler":
                     dtTasks = this.GetDataTable(JOBS_QUERY);
                     break;
-                // For any other scheduler type, dtTasks stays null, and ManageSubscriptions will
-                // throw on its first Select.
+                // Any other scheduler has no known task table, so the import stops before any
+                // change is made.
                 default:
-                    break;
+                    throw new NotSupportedException(string.Format("Unsupported Scheduler [{0}].", subscriptionScheduler.GetType().Name));
             }
 
             DataTable dtSubscriptions = this.GetDataTable(SUBSCRIPTION_QUERY);
