@@ -12,114 +12,107 @@ namespace ExportSubscriptions
         /// </summary>
         private static int Main(string[] args)
         {
-            string FileName = string.Empty;
-            string pConfigPath = string.Empty;
-            bool SilentExec = false;
+            string fileName = string.Empty;
+            string mode = string.Empty;
+            bool silentRun = false;
 
-            SubscriptionsHelper h = new SubscriptionsHelper();
-            int Result;
+            SubscriptionsHelper helper = new SubscriptionsHelper();
+            int result;
 
             try
             {
                 // Zero or more than two arguments leave both values empty, so the helper's default
                 // file name is used and the run is interactive.
-                int index = args.GetLength(0);
-                if (index == 1)
+                int argumentCount = args.GetLength(0);
+                if (argumentCount == 1)
                 {
                     if (!string.IsNullOrWhiteSpace(args[0]))
                     {
-                        FileName = args[0];
+                        fileName = args[0];
                     }
                 }
-                else if (index == 2)
+                else if (argumentCount == 2)
                 {
                     if (!string.IsNullOrWhiteSpace(args[0]))
                     {
-                        FileName = args[0];
+                        fileName = args[0];
                     }
                     if (!string.IsNullOrWhiteSpace(args[1]))
                     {
-                        pConfigPath = args[1];
+                        mode = args[1];
                     }
                 }
                 // The silent switch is only seen as the second argument, so with one argument a
                 // file name is required positionally and "-silent" alone would be taken as the
                 // file name.
-                if (string.Equals(pConfigPath.ToLowerInvariant(), "-silent"))
+                if (string.Equals(mode.ToLowerInvariant(), "-silent"))
                 {
-                    SilentExec = true;
+                    silentRun = true;
                 }
-                if (string.IsNullOrWhiteSpace(FileName))
+                if (string.IsNullOrWhiteSpace(fileName))
                 {
-                    FileName = h.FileName;
+                    fileName = helper.FileName;
                 }
                 // The extension check is case-sensitive and ordinal, so "report.XML" is rejected
                 // even if the helper would accept it.
-                if (!string.Equals(Path.GetExtension(FileName), ".xml") || !h.IsFileNameValid(FileName))
+                if (!string.Equals(Path.GetExtension(fileName), ".xml") || !helper.IsFileNameValid(fileName))
                 {
-                    if (SilentExec)
+                    if (silentRun)
                     {
-                        Result = -1;
-                        return Result;
+                        return -1;
                     }
-                    Console.WriteLine(string.Format("The filename specified [{0}] is invalid. It must include a path and be in .xml format.", FileName));
+                    Console.WriteLine(string.Format("The filename specified [{0}] is invalid. It must include a path and be in .xml format.", fileName));
                     Console.WriteLine("Press any key to exit...");
                     Console.ReadLine();
-                    Result = -1;
-                    return Result;
+                    return -1;
                 }
                 else
                 {
                     // Assigns only when different, so the helper's own default is left untouched
                     // when no name was given.
-                    if (!string.Equals(h.FileName, FileName))
+                    if (!string.Equals(helper.FileName, fileName))
                     {
-                        h.FileName = FileName;
+                        helper.FileName = fileName;
                     }
-                    int ExportExtendedSubscriptionsExResult = h.ExportExtendedSubscriptionsEx();
+                    int exportResult = helper.ExportExtendedSubscriptionsEx();
                     // The helper's -1 and -2 are remapped to exit codes -2 and 1; any other value
                     // counts as success.
-                    if (ExportExtendedSubscriptionsExResult == -1)
+                    if (exportResult == -1)
                     {
-                        if (SilentExec)
+                        if (silentRun)
                         {
-                            Result = -2;
-                            return Result;
+                            return -2;
                         }
                         Console.WriteLine("Error --> Trying to export a job that does not exists.");
                         Console.WriteLine("Press any key to exit...");
                         Console.ReadLine();
-                        Result = -2;
-                        return Result;
+                        return -2;
                     }
                     else
                     {
                         // Finding no subscriptions returns a positive code so scripts can tell it
                         // apart from failures.
-                        if (ExportExtendedSubscriptionsExResult == -2)
+                        if (exportResult == -2)
                         {
-                            if (SilentExec)
+                            if (silentRun)
                             {
-                                Result = 1;
-                                return Result;
+                                return 1;
                             }
                             Console.WriteLine("Unable to find any subscriptions to process.");
                             Console.WriteLine("Press any key to exit...");
                             Console.ReadLine();
-                            Result = 1;
-                            return Result;
+                            return 1;
                         }
                         else
                         {
-                            if (SilentExec)
+                            if (silentRun)
                             {
-                                Result = 0;
-                                return Result;
+                                return 0;
                             }
-                            Console.WriteLine(string.Format("Report Subscriptions are exported into {0}", h.FileName));
+                            Console.WriteLine(string.Format("Report Subscriptions are exported into {0}", helper.FileName));
                             Console.WriteLine("Press any key to exit...");
                             Console.ReadLine();
-                            Result = 0;
+                            result = 0;
                         }
                     }
                 }
@@ -128,34 +121,22 @@ namespace ExportSubscriptions
             {
                 // Failures are logged even in silent mode, since the exit code alone carries no
                 // message.
-                h.WriteLog(string.Concat(new object[]
-                {
-                    "Exception-- > ",
-                    ex.Message,
-                    " ",
-                    ex.InnerException
-                }), "ExportSubscriptions", true);
-                // Result is assigned on every path before the final return, as definite assignment
+                helper.WriteLog("Exception-- > " + ex.Message + " " + ex.InnerException, "ExportSubscriptions", true);
+                // The result is assigned on every path before the final return, as definite assignment
                 // requires.
-                if (!SilentExec)
+                if (!silentRun)
                 {
-                    Console.WriteLine(string.Concat(new object[]
-                    {
-                        "Unable to Export Subscriptions.\n",
-                        ex.Message,
-                        " ",
-                        ex.InnerException
-                    }));
+                    Console.WriteLine("Unable to Export Subscriptions.\n" + ex.Message + " " + ex.InnerException);
                     Console.WriteLine("Press any key to exit...");
                     Console.ReadLine();
-                    Result = -3;
+                    result = -3;
                 }
                 else
                 {
-                    Result = -3;
+                    result = -3;
                 }
             }
-            return Result;
+            return result;
         }
     }
 }

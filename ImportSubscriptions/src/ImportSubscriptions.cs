@@ -10,7 +10,7 @@ namespace ImportSubscriptions
     {
         private System.ComponentModel.IContainer components;
 
-        private Button bntImport;
+        private Button btnImport;
         private TextBox txtFileName;
         private Button btnBrowse;
 
@@ -25,7 +25,7 @@ namespace ImportSubscriptions
             this.txtFileName.Text = fileName;
         }
 
-        private void BntImportClick(object sender, EventArgs e)
+        private void BtnImportClick(object sender, EventArgs e)
         {
             // Surrounding spaces are dropped so a pasted path still resolves; an all-blank entry
             // counts as empty.
@@ -81,20 +81,20 @@ namespace ImportSubscriptions
 
         private void InitializeComponent()
         {
-            this.bntImport = new Button();
+            this.btnImport = new Button();
             this.txtFileName = new TextBox();
             this.btnBrowse = new Button();
             this.SuspendLayout();
             // 
-            // bntImport
+            // btnImport
             // 
-            this.bntImport.Location = new Point(149, 63);
-            this.bntImport.Name = "bntImport";
-            this.bntImport.Size = new Size(116, 23);
-            this.bntImport.TabIndex = 0;
-            this.bntImport.Text = "Import Subscriptions";
-            this.bntImport.UseVisualStyleBackColor = true;
-            this.bntImport.Click += new EventHandler(this.BntImportClick);
+            this.btnImport.Location = new Point(149, 63);
+            this.btnImport.Name = "btnImport";
+            this.btnImport.Size = new Size(116, 23);
+            this.btnImport.TabIndex = 0;
+            this.btnImport.Text = "Import Subscriptions";
+            this.btnImport.UseVisualStyleBackColor = true;
+            this.btnImport.Click += new EventHandler(this.BtnImportClick);
             // 
             // txtFileName
             // 
@@ -120,7 +120,7 @@ namespace ImportSubscriptions
             this.ClientSize = new Size(487, 98);
             this.Controls.Add(this.btnBrowse);
             this.Controls.Add(this.txtFileName);
-            this.Controls.Add(this.bntImport);
+            this.Controls.Add(this.btnImport);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "ImportSubscriptions";
