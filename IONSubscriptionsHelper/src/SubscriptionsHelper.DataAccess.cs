@@ -106,16 +106,15 @@ namespace IONSubscriptionsHelper
         /// <param name="dtTasks">Tasks Data Table.</param>
         /// <param name="dtJobs">Job Data Table.</param>
         /// <param name="scheduler">Subscription Scheduler.</param>
-        /// <param name="filedName">ScheduleId.</param>
+        /// <param name="fieldName">ScheduleId.</param>
         /// <returns>TimeSpan.</returns>
-        private TimeSpan GetTimeSpan(DataTable dtTasks, DataTable dtJobs, ISubscriptionScheduler scheduler, string filedName)
+        private TimeSpan GetTimeSpan(DataTable dtTasks, DataTable dtJobs, ISubscriptionScheduler scheduler, string fieldName)
         {
             string columnname;
 
             // Always returns a zero TimeSpan. The chosen column name is never read.
             TimeSpan ts = new TimeSpan();
-            string s = scheduler.GetType().Name;
-            switch (s)
+            switch (scheduler.GetType().Name)
             {
                 case "SubscriptionScheduler":
                     columnname = "StartDate";

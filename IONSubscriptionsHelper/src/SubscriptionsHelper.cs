@@ -61,13 +61,13 @@ namespace IONSubscriptionsHelper
                                        scheduleid = scheduleId
                                    };
 
-            var data = from l in subscriptionData
+            var data = from entry in subscriptionData
                        select new ExtendedSubscriptions()
                        {
                            // One subscription lookup and one schedule lookup run for each row, so
                            // the cost grows with the number of rows.
-                           Subscription = subscriptionFactory.GetSubscription(Convert.ToInt32(l.row["SubscriptionID"])),
-                           SubscriptionScheduleTimeSpanTicks = SchedulerFactory.GetSchedulerFactory().Scheduler.GetSubscriptionSchedule(l.scheduleid).StartTime.Ticks
+                           Subscription = subscriptionFactory.GetSubscription(Convert.ToInt32(entry.row["SubscriptionID"])),
+                           SubscriptionScheduleTimeSpanTicks = SchedulerFactory.GetSchedulerFactory().Scheduler.GetSubscriptionSchedule(entry.scheduleid).StartTime.Ticks
                        };
 
             // Serialization runs only after the whole list is built, so a failed lookup leaves the
